@@ -15,6 +15,8 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Collections;
 using ICSharpCode.SharpZipLib.BZip2;
+using log4net.Appender;
+using log4net.Repository.Hierarchy;
 
 namespace CaltaTix
 {
@@ -783,6 +785,62 @@ namespace CaltaTix
             catch (Exception ex)
             {
                 SyncResult = String.Format("Error while syncing file: {0}", ex.Message);
+                log.Error(SyncResult, ex);
+            }
+            return SyncResult;
+        }
+
+        /// <summary>
+        /// Sends the current log file, the file of the root logger's first FileAppender, zipped as
+        /// an upload is, to the "logs" atom.
+        /// </summary>
+        public static string UploadLogs(ProgressReporter reporter)
+        {
+            SyncResult = null;
+            try
+            {
+                ConfigureProxy();
+                string logFile = null;
+                foreach (IAppender a in ((Logger)((Hierarchy)LogManager.GetRepository()).Root).Appenders)
+                {
+                    if (a is FileAppender)
+                    {
+                        logFile = ((FileAppender)a).File;
+                        break;
+                    }
+                }
+
+                // log4net keeps the log open for writing, so it is copied with a sharing read
+                // before it is zipped.
+                string logCopy = Path.Combine(Path.GetTempPath(), Path.GetFileName(logFile));
+                using (FileStream input = new FileStream(logFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                using (FileStream output = File.Create(logCopy))
+                {
+                    CopyStream(input, output);
+                }
+
+                reporter.ReportProgress("Zipping logs");
+                string zipFile = ZipFiles(new List<string> { logCopy }, false)[0].Key;
+                File.Delete(logCopy);
+                XmlDocument doc = PostDocument("logs.zip", "", zipFile);
+
+                reporter.ReportProgress("Transferring logs");
+                using (HttpWebResponse rsp = Post("logs", doc))
+                {
+                    doc = new XmlDocument();
+                    doc.Load(rsp.GetResponseStream());
+                    if (doc.SelectSingleNode("/error") != null)
+                    {
+                        SyncResult = ErrorFromXml(doc);
+                        log.ErrorFormat("Error sending logs to Caltarex: {0}", SyncResult);
+                    }
+                }
+                File.Delete(zipFile);
+                reporter.ReportProgress("Logs sent");
+            }
+            catch (Exception ex)
+            {
+                SyncResult = String.Format("Error while sending logs: {0}", ex.Message);
                 log.Error(SyncResult, ex);
             }
             return SyncResult;
