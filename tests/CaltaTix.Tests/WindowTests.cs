@@ -2,11 +2,13 @@ namespace CaltaTix.Tests
 {
     using System;
     using System.Configuration;
-    using System.Diagnostics;
     using System.IO;
     using System.Linq;
     using System.Windows.Forms;
+    using System.ComponentModel;
     using System.Xml;
+    using log4net;
+    using log4net.Config;
     using Xunit;
     using static Sandbox;
 
@@ -19,9 +21,10 @@ namespace CaltaTix.Tests
             box.Dispose();
         }
 
-        Main OpenWindow()
+        /// <summary>Opens the window over a .tuc of the given settings, the first of a name winning.</summary>
+        Main OpenWindow(params string[] settings)
         {
-            box.WriteTuc(new[] { "*.csv", "rd*" }, "Token", "tok123", "Folder", box.Dir);
+            box.WriteTuc(new[] { "*.csv", "rd*" }, settings.Concat(new[] { "Token", "tok123", "Folder", box.Dir }).ToArray());
             var main = new Main();
             main.Show();
             Application.DoEvents();
@@ -36,16 +39,11 @@ namespace CaltaTix.Tests
         [Fact]
         public void HelpOptionPrintsUsageAndOptions()
         {
-            var start = new ProcessStartInfo("mono", "\"" + Exe + "\" -h") { UseShellExecute = false, RedirectStandardOutput = true };
-            using (var process = Process.Start(start))
-            {
-                string output = process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
-                Assert.Equal(0, process.ExitCode);
-                Assert.Contains("Usage: CaltaTix.exe [options] [configsfile]", output);
-                Assert.Contains("-p, --process", output);
-                Assert.Contains("--nz, --nozip", output);
-            }
+            string output;
+            Assert.Equal(0, box.Run(out output, "-h"));
+            Assert.Contains("Usage: CaltaTix.exe [options] [configsfile]", output);
+            Assert.Contains("-p, --process", output);
+            Assert.Contains("--nz, --nozip", output);
         }
 
         [Fact]
@@ -126,6 +124,98 @@ namespace CaltaTix.Tests
             }
             Assert.Contains("Usage: CaltaTix.exe", helpText);
             Assert.Empty(Application.OpenForms.OfType<CaltaTix.Help>());
+        }
+    
+        string TestComms(params string[] settings)
+        {
+            using (var main = OpenWindow(box.ServerSettings(settings)))
+            {
+                var status = Find<Label>(main, "TestCommsStatus");
+                Click(main, "TestComms");
+                WaitFor(() => status.Visible);
+                return status.Text;
+            }
+        }
+
+        [Fact]
+        public void TestCommsPassesOrShowsTheError()
+        {
+            box.StartServer();
+            Assert.Equal("Pass.", TestComms());
+            Assert.Equal("Invalid token - The auth token is not known to Caltarex", TestComms("Token", "wrong"));
+            Assert.Equal("Error while syncing: Invalid proxy settings, please check", TestComms("EnableProxy", "True", "ProxyPort", "abc"));
+        }
+
+        string UploadNow(params string[] settings)
+        {
+            using (var main = OpenWindow(box.ServerSettings(settings)))
+            {
+                Click(main, "Upload");
+                WaitFor(() => Find<Label>(main, "ProgressStatus").Text == "Finished");
+                var status = Find<Label>(main, "TestCommsStatus");
+                return status.Visible ? status.Text : null;
+            }
+        }
+
+        [Fact]
+        public void UploadNowSendsFilesOrShowsTheError()
+        {
+            box.StartServer();
+            box.Make("a.csv");
+            Assert.Equal("Invalid token - The auth token is not known to Caltarex", UploadNow("Token", "wrong"));
+            Assert.Empty(box.Names("server", "received"));
+            Assert.Null(UploadNow());
+            Assert.Equal(new[] { "a.csv" }, box.Names("server", "received"));
+        }
+
+        [Fact]
+        public void WindowDownloadAcksOnlyWhenAsked()
+        {
+            box.StartServer();
+            box.Make("server", "outbox", "r1.csv");
+            string down = Path.Combine(box.Dir, "down");
+            Directory.CreateDirectory(down);
+            box.WriteTuc(new string[0], box.ServerSettings("Folder", box.Dir, "DownloadFolder", down));
+            var reporter = new WorkerProgressReporter(new BackgroundWorker { WorkerReportsProgress = true });
+
+            // As DownloadWorkerThread_DoWork does after "No", then "Yes".
+            Properties.Settings.Default.Ack = false;
+            Sync.DownloadFromCaltarex(reporter);
+            Assert.Null(Sync.SyncResult);
+            Assert.Equal(new[] { "r1.csv" }, box.Names("down"));
+            Assert.Equal(new[] { "r1.csv" }, box.Names("server", "outbox"));
+
+            Properties.Settings.Default.Ack = true;
+            Sync.DownloadFromCaltarex(reporter);
+            Assert.Null(Sync.SyncResult);
+            Assert.Equal(new[] { "r1-1.csv", "r1.csv" }, box.Names("down"));
+            Assert.Equal(new[] { "r1.csv" }, box.Names("server", "exported"));
+
+            Sync.DownloadFromCaltarex(reporter);
+            Assert.Equal("No available downloads", Sync.SyncResult);
+        }
+
+        [Fact]
+        public void UploadLogsSendsTheLogFile()
+        {
+            box.StartServer();
+            // As Program configures logging before it opens the window.
+            XmlConfigurator.Configure(new FileInfo(Path.Combine(Path.GetDirectoryName(Exe), "log.xml")));
+            try
+            {
+                LogManager.GetLogger(typeof(WindowTests)).Info("before the upload");
+                using (var main = OpenWindow(box.ServerSettings()))
+                {
+                    Click(main, "UploadLogs");
+                    WaitFor(() => Find<Label>(main, "ProgressStatus").Text == "Finished");
+                    Assert.False(Find<Label>(main, "LogStatus").Visible);
+                }
+            }
+            finally
+            {
+                LogManager.ResetConfiguration();
+            }
+            Assert.Contains("before the upload", File.ReadAllText(Path.Combine(box.Server.Root, "logs", "temuploader.log")));
         }
     }
 }
