@@ -581,23 +581,23 @@ namespace CaltaTix
                                                             string ackUrl = Properties.Settings.Default.BaseURL + ackLink;
                                                             req = (HttpWebRequest)WebRequest.Create(ackUrl);
                                                             rsp = (HttpWebResponse)req.GetResponse();
+                                                            hasSucceeded = rsp.StatusCode == HttpStatusCode.OK;
                                                             if (rsp.StatusCode != HttpStatusCode.OK)
                                                             {
                                                                 // Each non-OK response uses one attempt, up to
                                                                 // min(retryAfterFail, 5). After the last attempt the
-                                                                // error is recorded in SyncResult, and because
-                                                                // hasSucceeded is still false the loop and the
-                                                                // rename both stop.
+                                                                // error is recorded in SyncResult and the loop ends
+                                                                // with hasSucceeded false, so nothing is renamed.
                                                                 if (loops <= Math.Min(retryAfterFail, 5))
                                                                 {
                                                                     reporter.ReportProgress("Acking, Attempt: " + loops);
                                                                     loops++;
-                                                                    hasSucceeded = false;
                                                                     continue;
                                                                 }
                                                                 else
                                                                 {
                                                                     SyncResult = "error acking + " + rsp.StatusCode;
+                                                                    break;
                                                                 }
                                                             }
                                                         }
@@ -611,6 +611,7 @@ namespace CaltaTix
                                                             {
                                                                 reporter.ReportProgress("Acking, Attempt: " + loops);
                                                                 loops++;
+                                                                hasSucceeded = false;
                                                                 continue;
                                                             }
                                                             else
