@@ -618,6 +618,8 @@ namespace CaltaTix
                                                                 return String.Format("Error while acking file: {0}", ex.Message);
                                                         }
                                                     } while (!hasSucceeded);
+                                                    // Frees the ack's connection; an unclosed response holds one.
+                                                    rsp.Close();
                                                 }
 
                                                 //Lastly if its either been acked, or the app hasn't been told to ack we should move the file down now
