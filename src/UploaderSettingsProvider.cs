@@ -127,6 +127,9 @@ namespace CaltaTix
 			XmlDocument document = new XmlDocument();
 			document.XmlResolver = null;
 
+			// A new file, as Save As makes, gets every value, not only the changed ones.
+			bool newFile = !File.Exists(filename);
+
 			/* If the file exists then load it
 			 * otherwise create a file with the factory settings element. */
 			if (File.Exists(filename))
@@ -153,7 +156,7 @@ namespace CaltaTix
 				// the remaining values are still saved.
 				try
 				{
-					if (value.IsDirty)
+					if (value.IsDirty || newFile)
 					{
 						// See if we've got an existing setting node
 						string name = value.Name;

@@ -4,6 +4,7 @@ namespace CaltaTix.Tests
     using System.Configuration;
     using System.IO;
     using System.Linq;
+    using System.Reflection;
     using System.Windows.Forms;
     using System.ComponentModel;
     using System.Xml;
@@ -216,6 +217,57 @@ namespace CaltaTix.Tests
                 LogManager.ResetConfiguration();
             }
             Assert.Contains("before the upload", File.ReadAllText(Path.Combine(box.Server.Root, "logs", "temuploader.log")));
+        }
+    
+        /// <summary>
+        /// Clicks button and answers the file dialog it opens with the name of file, in the folder
+        /// the dialog is first set to, as a user would browse to it.
+        /// </summary>
+        static void ClickAndAnswerFileDialog(Main main, string button, string dialogField, string file)
+        {
+            var fileDialog = (FileDialog)typeof(Main).GetField(dialogField, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(main);
+            fileDialog.InitialDirectory = Path.GetDirectoryName(file);
+            using (var timer = new Timer { Interval = 200 })
+            {
+                timer.Tick += (s, e) =>
+                {
+                    // Mono's own dialog: a file name box beside the filter box, and an Open or Save button.
+                    var controls = Application.OpenForms.Cast<Form>().Where(f => f != main && f.Visible).SelectMany(f => f.Controls.Cast<Control>()).ToArray();
+                    var name = controls.FirstOrDefault(c => c.GetType() == typeof(ComboBox) && c.Text != "CaltaTix Config");
+                    var answer = controls.OfType<Button>().FirstOrDefault(b => b.Text == "Open" || b.Text == "Save");
+                    if (name != null && answer != null)
+                    {
+                        timer.Stop();
+                        name.Text = Path.GetFileName(file);
+                        answer.PerformClick();
+                    }
+                };
+                timer.Start();
+                Click(main, button);
+            }
+        }
+
+        [Fact]
+        public void OpenLoadsAnotherTucAndSaveAsWritesItToANewOne()
+        {
+            string other = Path.Combine(box.Dir, "other.tuc"), copy = Path.Combine(box.Dir, "copy.tuc");
+            box.WriteTuc(new[] { "*.txt" }, "Token", "othertok", "Folder", "/srv/other");
+            File.Move(box.Tuc, other);
+            using (var main = OpenWindow("MultipleConfigs", "True"))
+            {
+                ClickAndAnswerFileDialog(main, "BrowseFile", "OpenConfigFile", other);
+                // Mono's bindings don't show reloaded settings in the text boxes; the settings hold them.
+                Assert.Equal("othertok", Properties.Settings.Default.Token);
+                Assert.Equal(new[] { "*.txt" }, Patterns(main));
+
+                ClickAndAnswerFileDialog(main, "SaveAs", "SaveConfigFile", copy);
+            }
+
+            var tuc = new XmlDocument();
+            tuc.Load(copy);
+            Assert.Equal("othertok", tuc.SelectSingleNode("/settings/setting[@name='Token']/value").InnerText);
+            Assert.Equal("/srv/other", tuc.SelectSingleNode("/settings/setting[@name='Folder']/value").InnerText);
+            Assert.Equal("*.txt", tuc.SelectSingleNode("/settings/setting[@name='FilesToInclude']/value/ArrayOfString/string").InnerText);
         }
     }
 }
