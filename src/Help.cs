@@ -32,7 +32,7 @@ namespace CaltaTix
             HelpText.ReadOnly = true;
             HelpText.ScrollBars = ScrollBars.Vertical;
             HelpText.Size = new Size(460, 300);
-            HelpText.TabIndex = 0;
+            HelpText.TabIndex = 1;
             HelpText.Text = string.Join(Environment.NewLine, new[] {
                 "Running without parameters opens this window. Save keeps the settings in the configuration file shown under Multiple Configurations.",
                 "",
@@ -58,7 +58,7 @@ namespace CaltaTix
             OK.Location = new Point(397, 322);
             OK.Name = "OK";
             OK.Size = new Size(75, 23);
-            OK.TabIndex = 1;
+            OK.TabIndex = 0;
             OK.Text = "OK";
             OK.UseVisualStyleBackColor = true;
             //
