@@ -1,6 +1,7 @@
 namespace CaltaTix.Tests
 {
     using System;
+    using System.Collections.Generic;
     using System.Configuration;
     using System.IO;
     using System.Linq;
@@ -10,6 +11,7 @@ namespace CaltaTix.Tests
     using System.Xml;
     using log4net;
     using log4net.Config;
+    using Newtonsoft.Json;
     using Xunit;
     using static Sandbox;
 
@@ -59,6 +61,19 @@ namespace CaltaTix.Tests
         }
 
         [Fact]
+        public void WindowLoadsTheSharedConfigWhenItHoldsAppSettings()
+        {
+            File.WriteAllText(Path.Combine(box.Dir, SharedConfig), "<configuration><appSettings><add key=\"AppSettings\" value=\"True\" />"
+                + "<add key=\"FilesToInclude\" value=\"[&quot;*.xml&quot;]\" /><add key=\"MaskToFolder\" value=\"{&quot;.dat&quot;:&quot;/srv/dat&quot;}\" /></appSettings></configuration>");
+            using (var main = OpenWindow())
+            {
+                Assert.True(Find<CheckBox>(main, "AppSettings").Checked);
+                Assert.Equal(new[] { "*.xml" }, Patterns(main));
+                Assert.Equal(new[] { ".dat->/srv/dat" }, Find<ListBox>(main, "MaskToFolder").Items.Cast<string>());
+            }
+        }
+
+        [Fact]
         public void PatternEditsAreSavedToTucAndSharedConfig()
         {
             using (var main = OpenWindow())
@@ -101,6 +116,43 @@ namespace CaltaTix.Tests
             Assert.Equal("True", shared["Archive"].Value);
             Assert.Equal("False", shared["AppSettings"].Value);
             Assert.Equal("[\"*.dat\",\"rx*\"]", shared["FilesToInclude"].Value);
+        }
+
+        [Fact]
+        public void DownloadMasksAreAddedEditedRemovedAndSaved()
+        {
+            using (var main = OpenWindow())
+            {
+                Find<TabControl>(main, "UpDownTab").SelectedIndex = 1;
+                Find<CheckBox>(main, "MultipleDownloadFolders").Checked = true;
+                var masks = Find<ListBox>(main, "MaskToFolder");
+                var mask = Find<TextBox>(main, "DownloadFileMask");
+                var folder = Find<TextBox>(main, "DownloadFolder");
+                mask.Text = ".dat";
+                folder.Text = "/srv/dat";
+                Click(main, "AddDownloadFolderMap");
+                mask.Text = "_x.dat";
+                folder.Text = "/srv/x";
+                Click(main, "AddDownloadFolderMap");
+                Assert.Equal(new[] { ".dat -> /srv/dat", "_x.dat -> /srv/x" }, masks.Items.Cast<string>());
+
+                masks.SelectedItem = ".dat -> /srv/dat";
+                Click(main, "EditMaksToFolder");
+                Assert.Equal(".dat", mask.Text);
+                Assert.Equal("/srv/dat", folder.Text);
+                folder.Text = "/srv/other";
+                Click(main, "AddDownloadFolderMap");
+
+                masks.SelectedItem = "_x.dat -> /srv/x";
+                Click(main, "DeletemaskToFolder");
+                Assert.Equal(new[] { ".dat -> /srv/other" }, masks.Items.Cast<string>());
+                Click(main, "Save");
+            }
+
+            var tuc = new XmlDocument();
+            tuc.Load(box.Tuc);
+            var saved = JsonConvert.DeserializeObject<Dictionary<string, string>>(tuc.SelectSingleNode("/settings/setting[@name='MaskToFolder']/value").InnerText);
+            Assert.Equal(new Dictionary<string, string> { { ".dat", "/srv/other" } }, saved);
         }
 
         [Fact]
