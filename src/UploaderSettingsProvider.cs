@@ -132,7 +132,7 @@ namespace CaltaTix
 
 			/* If the file exists then load it
 			 * otherwise create a file with the factory settings element. */
-			if (File.Exists(filename))
+			if (!newFile)
 			{
 				// The existing file is loaded so that settings not written in this call keep their
 				// stored values.

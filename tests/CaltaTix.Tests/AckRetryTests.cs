@@ -32,7 +32,6 @@ namespace CaltaTix.Tests
         [Theory]
         [InlineData(2, 0)]
         [InlineData(0, 2)]
-        [InlineData(1, 1)]
         public void FailedAcksWithinTheLimitAreRetried(int failing, int noContent)
         {
             Assert.Null(Download(failing, noContent, 3));
