@@ -284,7 +284,7 @@ namespace CaltaTix
         {
             string url = Properties.Settings.Default.AckUrl + Properties.Settings.Default.Token;
             string location = !String.IsNullOrEmpty(Properties.Settings.Default.DownloadFolder) ? Properties.Settings.Default.DownloadFolder : Properties.Settings.Default.Folder;
-            DownloadFromCaltarex(reporter, url, location, null, false, true, 1);
+            SyncResult = DownloadFromCaltarex(reporter, url, location, null, false, true, 1);
         }
 
         /// <summary>

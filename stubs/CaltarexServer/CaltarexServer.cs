@@ -110,6 +110,8 @@ namespace CaltarexStub
                 }
                 else
                 {
+                    // A name offered again replaces its earlier exported copy.
+                    File.Delete(Path.Combine(Root, "exported", name));
                     File.Move(Path.Combine(Root, "outbox", name), Path.Combine(Root, "exported", name));
                     Reply(response, 200, "text/plain", "acked");
                 }

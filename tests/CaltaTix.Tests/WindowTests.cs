@@ -246,6 +246,28 @@ namespace CaltaTix.Tests
 
             Sync.DownloadFromCaltarex(reporter);
             Assert.Equal("No available downloads", Sync.SyncResult);
+
+            // Download, then Yes, with a wrong token shows the error under Download.
+            using (var main = OpenWindow(box.ServerSettings("Token", "wrong")))
+            using (var timer = new Timer { Interval = 200 })
+            {
+                timer.Tick += (s, e) =>
+                {
+                    var question = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != main);
+                    if (question != null)
+                    {
+                        timer.Stop();
+                        question.Invoke((Action)(() => question.Controls.OfType<Button>().Single(b => b.Text == "Yes").PerformClick()));
+                    }
+                };
+                timer.Start();
+                Find<TabControl>(main, "UpDownTab").SelectedIndex = 1;
+                var status = Find<Label>(main, "DownloadStatus");
+                Click(main, "Download");
+                WaitFor(() => Find<Label>(main, "ProgressStatus").Text == "Finished");
+                Assert.True(status.Visible);
+                Assert.StartsWith("Error while downloading file:", status.Text);
+            }
         }
 
         [Fact]
