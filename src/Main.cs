@@ -112,7 +112,7 @@ namespace CaltaTix
 
 		private IContainer components = null;
 
-		private Dictionary<string, string> maskToFolder;
+		private Dictionary<string, string> maskToFolder = new Dictionary<string, string>();
 
 		public Main()
 		{
@@ -1192,7 +1192,8 @@ namespace CaltaTix
 		/// <summary>
 		/// Each appSettings key is matched to a control with the same Name anywhere in the form
 		/// tree, and the first match is used. Keys with no matching control are skipped, except
-		/// LogFolder, which only switches the log path.
+		/// LogFolder, which only switches the log path. A check box or text box value also goes
+		/// into its setting, since a binding fills its control from the setting when shown.
 		/// </summary>
 		private void LoadFromAppSettings(Configuration configuration, Hierarchy h)
 		{
@@ -1207,11 +1208,11 @@ namespace CaltaTix
 					// SaveAppConfigSettings.
 					if (control as CheckBox != null)
 					{
-						((CheckBox)control).Checked = Boolean.Parse(configuration.AppSettings.Settings[key].Value);
+						Settings.Default[key] = ((CheckBox)control).Checked = Boolean.Parse(configuration.AppSettings.Settings[key].Value);
 					}
-					else if (control as TextBox != null)
+					else if (control as TextBoxBase != null)
 					{
-						control.Text = configuration.AppSettings.Settings[key].Value;
+						Settings.Default[key] = control.Text = configuration.AppSettings.Settings[key].Value;
 					}
 					else if (control as ListBox != null)
 					{
@@ -1468,10 +1469,15 @@ namespace CaltaTix
 			if (OpenConfigFile.ShowDialog() == DialogResult.OK)
 			{
 				ConfigFile = OpenConfigFile.FileName;
-				// Reload rereads the settings for the newly chosen file, and the list is rebound
-				// to the freshly loaded collection.
+				// Reload rereads the settings for the newly chosen file, the list is rebound
+				// to the freshly loaded collection, and the masks and site URL are shown anew.
 				Settings.Default.Reload();
 				FilesToInclude.DataSource = Settings.Default.FilesToInclude;
+				MaskToFolder.Items.Clear();
+				maskToFolder = JsonConvert.DeserializeObject<Dictionary<string, string>>(Settings.Default.MaskToFolder) ?? new Dictionary<string, string>();
+				foreach (var item in maskToFolder)
+					MaskToFolder.Items.Add(item.Key + "->" + item.Value);
+				SiteUrl.Text = Settings.Default.RestURL;
 			}
 		}
 
@@ -1620,7 +1626,7 @@ namespace CaltaTix
 			UploadLogsThread.RunWorkerAsync();
 			LoadingBar.Visible = true;
 			ControlPanel.Enabled = false;
-			DownloadStatus.Visible = false;
+			LogStatus.Visible = false;
 		}
 
 		private void UploadLogsThread_DoWork(object sender, DoWorkEventArgs e)
@@ -1652,12 +1658,15 @@ namespace CaltaTix
 			switch (region)
 			{
 				case "AU":
-					// Only AU and EU rewrite the label here; the choice becomes the stored RestURL
-					// only when Save copies the label text.
-					SiteUrl.Text = SiteUrl.Text.Replace("www", "au");
+				case "US":
+				case "CA":
+					// The label takes the chosen region's host in place of any other's; the choice
+					// becomes the stored RestURL only when Save copies the label text.
+					string host = region.ToLower() + ".";
+					SiteUrl.Text = SiteUrl.Text.Replace("www.", host).Replace("au.", host).Replace("us.", host).Replace("ca.", host);
 					break;
 				case "EU":
-					SiteUrl.Text = SiteUrl.Text.Replace("au", "www");
+					SiteUrl.Text = SiteUrl.Text.Replace("au.", "www.").Replace("us.", "www.").Replace("ca.", "www.");
 					break;
 			}
 

@@ -106,10 +106,11 @@ namespace CaltaTix
             }
 
             // -a replaces any -d URL with AckUrl plus Token. Reload makes both come from the
-            // settings file.
+            // settings file, and the region's host is applied before the URL is built.
             if (ack)
             {
                 Properties.Settings.Default.Reload();
+                ApplyRegion();
                 url = Properties.Settings.Default.AckUrl + Properties.Settings.Default.Token;
             }
             var filename = extra.Count > 0 ? extra[0] : null;
@@ -126,13 +127,6 @@ namespace CaltaTix
                         var hierarchy = (Hierarchy)LogManager.GetRepository();
                         SwitchLogPath(hierarchy, appSettingsLogFolder.Value);
                     }
-                }
-                string region = Properties.Settings.Default.Region;
-                if (!string.IsNullOrEmpty(region) && !region.Equals("EU"))
-                {
-                    Properties.Settings.Default.RestURL = Properties.Settings.Default.RestURL.Replace("www.", region.ToLower()+ ".").Replace("eu.", region.ToLower() + ".").Replace("au.", region.ToLower() + ".").Replace("us.", region.ToLower() + ".");
-                    Properties.Settings.Default.BaseURL = Properties.Settings.Default.BaseURL.Replace("www.", region.ToLower() + ".").Replace("eu.", region.ToLower() + ".").Replace("au.", region.ToLower() + ".").Replace("us.", region.ToLower() + ".");
-                    Properties.Settings.Default.AckUrl = Properties.Settings.Default.AckUrl.Replace("www.", region.ToLower() + ".").Replace("eu.", region.ToLower() + ".").Replace("au.", region.ToLower() + ".").Replace("us.", region.ToLower() + ".");
                 }
             }
 
@@ -152,6 +146,7 @@ namespace CaltaTix
                     Properties.Settings.Default.Reload();
                     doNotZip = Properties.Settings.Default.DoNotZip || doNotZip;
                 }
+                ApplyRegion();
 
                 var result = Sync.SyncToCaltarex(new ConsoleProgressReporter(), doNotZip);
 
@@ -176,6 +171,7 @@ namespace CaltaTix
                     log.DebugFormat("Using {0} as tuc filename", context);
                     Properties.Settings.Default.Context["filename"] = context;
                     Properties.Settings.Default.Reload();
+                    ApplyRegion();
                     url = Properties.Settings.Default.AckUrl + Properties.Settings.Default.Token;
                     folder = Properties.Settings.Default.Folder ?? System.Environment.CurrentDirectory;
                     doNotZip = Properties.Settings.Default.DoNotZip || doNotZip;
@@ -227,6 +223,21 @@ namespace CaltaTix
 
             // output the options
             s.WriteOptionDescriptions(Console.Out);
+        }
+
+        /// <summary>
+        /// Points RestURL, BaseURL and AckUrl at the host of a region other than EU. Reload
+        /// discards it, so it follows each Reload of the settings file in use.
+        /// </summary>
+        static void ApplyRegion()
+        {
+            string region = Properties.Settings.Default.Region;
+            if (!string.IsNullOrEmpty(region) && !region.Equals("EU"))
+            {
+                Properties.Settings.Default.RestURL = Properties.Settings.Default.RestURL.Replace("www.", region.ToLower()+ ".").Replace("eu.", region.ToLower() + ".").Replace("au.", region.ToLower() + ".").Replace("us.", region.ToLower() + ".");
+                Properties.Settings.Default.BaseURL = Properties.Settings.Default.BaseURL.Replace("www.", region.ToLower() + ".").Replace("eu.", region.ToLower() + ".").Replace("au.", region.ToLower() + ".").Replace("us.", region.ToLower() + ".");
+                Properties.Settings.Default.AckUrl = Properties.Settings.Default.AckUrl.Replace("www.", region.ToLower() + ".").Replace("eu.", region.ToLower() + ".").Replace("au.", region.ToLower() + ".").Replace("us.", region.ToLower() + ".");
+            }
         }
 
         public static void SwitchLogPath(Hierarchy h, string folder)

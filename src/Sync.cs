@@ -95,7 +95,10 @@ namespace CaltaTix
             foreach (string pattern in Properties.Settings.Default.FilesToInclude)
             {
                 log.DebugFormat("\tFinding files using pattern {0} in directory {1}", pattern, directory);
-                fileNames.AddRange(FindFilesFromPattern(directory, pattern));
+                foreach (string fileName in FindFilesFromPattern(directory, pattern))
+                {
+                    if (!fileNames.Contains(fileName)) fileNames.Add(fileName);
+                }
             }
 
             return fileNames;
@@ -111,7 +114,7 @@ namespace CaltaTix
                 string name = Path.GetFileName(filename);
                 // Only a leading and/or trailing '*' is supported. For example, "*.csv" matches by
                 // ending, "rd*" by start, and "*rd*" by containing; any other pattern must match
-                // the name exactly. A file that matches several patterns is added once for each.
+                // the name exactly. FindFiles keeps a file that matches several patterns once.
                 if (pattern.StartsWith("*") && pattern.EndsWith("*"))
                 {
                     if (name.Contains(pattern.Replace("*", "").Replace("*", "")))
@@ -375,8 +378,6 @@ namespace CaltaTix
                                     SyncResult = "No available downloads";
                                 }
 
-                                string ackLink = null, downloadLink = null, type = null;
-
                                 // The download, ack and type values sit three levels under the
                                 // root. They are gathered per entry, and each entry is handled
                                 // completely before the next.
@@ -386,6 +387,7 @@ namespace CaltaTix
                                     {
                                         foreach (JToken firstLevelNode in obj.Children())
                                         {
+                                            string ackLink = null, downloadLink = null, type = null;
                                             foreach (var property in firstLevelNode.Children())
                                             {
                                                 if (property is JProperty)
@@ -415,6 +417,7 @@ namespace CaltaTix
                                             }
 
                                             Dictionary<string, string> dictionary = new Dictionary<string, string>();
+                                            string fileFolder = location;
 
                                             string downloadUrl = Properties.Settings.Default.BaseURL + downloadLink;
 
@@ -463,11 +466,13 @@ namespace CaltaTix
                                                             Directory.CreateDirectory(workingFolder);
                                                         }
 
-                                                        // Each entry is extracted into the working folder
+                                                        // Each file entry is extracted into the working folder
                                                         // under its bare file name, which drops any
-                                                        // directory part stored in the zip.
+                                                        // directory part stored in the zip; a name taken by
+                                                        // an earlier entry gets a "-n" suffix.
                                                         for (ZipEntry ze; (ze = zipInputStream.GetNextEntry()) != null; )
                                                         {
+                                                            if (ze.IsDirectory) continue;
                                                             //If this zipped file matches one of the masks we have in the dictionary, extract it to the correct folder
                                                             string filename = Path.GetFileName(ze.Name);
                                                             string matchedFolder = null, targetFolder = null;
@@ -488,6 +493,7 @@ namespace CaltaTix
                                                             }
 
                                                             //Otherwise send to the default folder for unmatched files.
+                                                            filename = GetUniqueFileNameForFolder(workingFolder, filename);
                                                             dictionary.Add(filename, targetFolder ?? location);
 
                                                             using (FileStream stm = File.Create(Path.Combine(
@@ -549,17 +555,17 @@ namespace CaltaTix
                                                         filenamesToFolders.TryGetValue(matchedFolder, out targetFolder);
                                                     }
                                                     // If no mask matches, the file stays in location.
-                                                    // When a mask matches, location is updated so the
+                                                    // When a mask matches, fileFolder is updated so the
                                                     // later rename looks in the right folder.
                                                     if (targetFolder != null)
                                                     {
                                                         File.Move(Path.Combine(location, fileToSave + ".tmp"), Path.Combine(targetFolder, fileToSave + ".tmp"));
-                                                        location = targetFolder;
+                                                        fileFolder = targetFolder;
                                                     }
                                                 }
 
                                                 //Ack it, assuming there's anything to ack
-                                                if (String.IsNullOrEmpty(ackLink))
+                                                if (String.IsNullOrEmpty(ackLink) && (ack || (fromUi && Properties.Settings.Default.Ack)))
                                                 {
                                                     log.ErrorFormat("Huh? we got no ack link in the JSON response" );
                                                     reporter.ReportProgress("Downloaded");
@@ -592,6 +598,7 @@ namespace CaltaTix
                                                                 {
                                                                     reporter.ReportProgress("Acking, Attempt: " + loops);
                                                                     loops++;
+                                                                    rsp.Close();
                                                                     continue;
                                                                 }
                                                                 else
@@ -638,7 +645,7 @@ namespace CaltaTix
                                                     }
                                                     else
                                                     {
-                                                        File.Move(Path.Combine(location, fileToSave + ".tmp"), Path.Combine(location, GetUniqueFileNameForFolder(location, fileToSave)));
+                                                        File.Move(Path.Combine(fileFolder, fileToSave + ".tmp"), Path.Combine(fileFolder, GetUniqueFileNameForFolder(fileFolder, fileToSave)));
 
                                                     }
                                                 }

@@ -3,6 +3,9 @@ namespace CaltaTix.Tests
     using System;
     using System.IO;
     using System.Linq;
+    using System.Net;
+    using System.Net.Sockets;
+    using System.Threading.Tasks;
     using ICSharpCode.SharpZipLib.Zip;
     using Xunit;
 
@@ -90,9 +93,10 @@ namespace CaltaTix.Tests
         public void AckDownloadFetchesUnzipsRoutesAndAcksEveryFile()
         {
             box.Make("server", "outbox", "plain.csv");
+            box.Make("server", "outbox", "p_x.dat");
             using (var zip = new ZipOutputStream(File.Create(Path.Combine(box.Server.Root, "outbox", "bundle.zip"))))
             {
-                foreach (var name in new[] { "a_x.dat", "b.dat", "c.txt" })
+                foreach (var name in new[] { "a_x.dat", "b.dat", "c.txt", "sub/", "sub/c.txt" })
                 {
                     zip.PutNextEntry(new ZipEntry(name));
                     var bytes = System.Text.Encoding.UTF8.GetBytes("content of " + name);
@@ -109,12 +113,46 @@ namespace CaltaTix.Tests
 
             Assert.Equal(0, box.Run(out output, "-a", "-c", box.Tuc));
 
-            Assert.Equal(new[] { "c.txt", "plain.csv" }, box.Names("in"));
+            Assert.Equal(new[] { "c-1.txt", "c.txt", "plain.csv" }, box.Names("in"));
+            Assert.Equal("content of sub/c.txt", File.ReadAllText(Path.Combine(box.Dir, "in", "c-1.txt")));
             Assert.Equal(new[] { "b.dat" }, box.Names("dat"));
-            Assert.Equal(new[] { "a_x.dat" }, box.Names("x"));
+            Assert.Equal(new[] { "a_x.dat", "p_x.dat" }, box.Names("x"));
             Assert.Equal("content of a_x.dat", File.ReadAllText(Path.Combine(x, "a_x.dat")));
             Assert.Empty(box.Names("server", "outbox"));
-            Assert.Equal(new[] { "bundle.zip", "plain.csv" }, box.Names("server", "exported"));
+            Assert.Equal(new[] { "bundle.zip", "p_x.dat", "plain.csv" }, box.Names("server", "exported"));
+        }
+
+        /// <summary>The request line that the run sends its proxy, a socket here, for a .tuc of the US region.</summary>
+        [Theory]
+        [InlineData("-p -c TUC", "POST http://us.caltarex.test/rest/mrf?")]
+        [InlineData("-a -c TUC", "GET http://us.caltarex.test/download?auth=tok123 ")]
+        [InlineData("-a", "GET http://us.caltarex.test/download?auth=tok123 ")]
+        public void RegionPointsTheRunAtItsHost(string args, string request)
+        {
+            box.Make("data", "a.csv");
+            var proxy = new TcpListener(IPAddress.Loopback, 0);
+            proxy.Start();
+            box.WriteTuc(new[] { "*.csv" }, "Token", "tok123", "Folder", Path.Combine(box.Dir, "data"), "Region", "US", "RestURL", "http://www.caltarex.test/rest",
+                "AckUrl", "http://www.caltarex.test/download?auth=", "EnableProxy", "True", "ProxyURL", "127.0.0.1", "ProxyPort", ((IPEndPoint)proxy.LocalEndpoint).Port.ToString());
+            // Without -c the run reads the per-user default.tuc.
+            Directory.CreateDirectory(Path.Combine(box.Dir, "CaltaTix"));
+            File.Copy(box.Tuc, Path.Combine(box.Dir, "CaltaTix", "default.tuc"));
+            var line = Task.Run(() =>
+            {
+                using (var client = proxy.AcceptTcpClient())
+                {
+                    // Stopped before the client closes, so a retry is refused at once.
+                    string first = new StreamReader(client.GetStream()).ReadLine();
+                    proxy.Stop();
+                    return first;
+                }
+            });
+            string output;
+
+            box.Run(out output, args.Split(' ').Select(a => a == "TUC" ? box.Tuc : a).ToArray());
+            proxy.Stop();
+
+            Assert.StartsWith(request, line.Result);
         }
 
         [Fact]

@@ -74,6 +74,8 @@ namespace CaltaTix.Tests
                 RedirectStandardOutput = true,
                 WorkingDirectory = Dir
             };
+            // So the per-user default.tuc is Dir/CaltaTix/default.tuc.
+            start.EnvironmentVariables["XDG_CONFIG_HOME"] = Dir;
             using (var process = Process.Start(start))
             {
                 output = process.StandardOutput.ReadToEnd();

@@ -9,6 +9,7 @@ namespace CaltaTix.Tests
     using System.Windows.Forms;
     using System.ComponentModel;
     using System.Xml;
+    using ICSharpCode.SharpZipLib.Zip;
     using log4net;
     using log4net.Config;
     using Newtonsoft.Json;
@@ -63,13 +64,29 @@ namespace CaltaTix.Tests
         [Fact]
         public void WindowLoadsTheSharedConfigWhenItHoldsAppSettings()
         {
-            File.WriteAllText(Path.Combine(box.Dir, SharedConfig), "<configuration><appSettings><add key=\"AppSettings\" value=\"True\" />"
-                + "<add key=\"FilesToInclude\" value=\"[&quot;*.xml&quot;]\" /><add key=\"MaskToFolder\" value=\"{&quot;.dat&quot;:&quot;/srv/dat&quot;}\" /></appSettings></configuration>");
+            string shared = "<configuration><appSettings><add key=\"AppSettings\" value=\"True\" /><add key=\"Token\" value=\"sharedtok\" /><add key=\"Folder\" value=\"/srv/shared\" />"
+                + "<add key=\"Archive\" value=\"True\" /><add key=\"FilesToInclude\" value=\"[&quot;*.xml&quot;]\" />";
+            File.WriteAllText(Path.Combine(box.Dir, SharedConfig), shared + "<add key=\"MaskToFolder\" value=\"{&quot;.dat&quot;:&quot;/srv/dat&quot;}\" /></appSettings></configuration>");
             using (var main = OpenWindow())
             {
                 Assert.True(Find<CheckBox>(main, "AppSettings").Checked);
+                Assert.Equal("sharedtok", Find<MaskedTextBox>(main, "Token").Text);
+                Assert.Equal("/srv/shared", Find<MaskedTextBox>(main, "Folder").Text);
+                Assert.True(Find<CheckBox>(main, "Archive").Checked);
                 Assert.Equal(new[] { "*.xml" }, Patterns(main));
                 Assert.Equal(new[] { ".dat->/srv/dat" }, Find<ListBox>(main, "MaskToFolder").Items.Cast<string>());
+            }
+
+            // A shared file with no masks: a mask can still be added.
+            File.WriteAllText(Path.Combine(box.Dir, SharedConfig), shared + "</appSettings></configuration>");
+            using (var main = OpenWindow())
+            {
+                Find<TabControl>(main, "UpDownTab").SelectedIndex = 1;
+                Find<CheckBox>(main, "MultipleDownloadFolders").Checked = true;
+                Find<TextBox>(main, "DownloadFileMask").Text = ".dat";
+                Find<TextBox>(main, "DownloadFolder").Text = "/srv/dat";
+                Click(main, "AddDownloadFolderMap");
+                Assert.Equal(new[] { ".dat -> /srv/dat" }, Find<ListBox>(main, "MaskToFolder").Items.Cast<string>());
             }
         }
 
@@ -97,6 +114,9 @@ namespace CaltaTix.Tests
 
                 Find<MaskedTextBox>(main, "Token").Text = "newtok";
                 Find<CheckBox>(main, "Archive").Checked = true;
+                var region = Find<ComboBox>(main, "regionCB");
+                region.SelectedItem = "AU";
+                region.SelectedItem = "US";
                 Click(main, "Save");
             }
 
@@ -104,6 +124,7 @@ namespace CaltaTix.Tests
             tuc.Load(box.Tuc);
             Assert.Equal("newtok", tuc.SelectSingleNode("/settings/setting[@name='Token']/value").InnerText);
             Assert.Equal("True", tuc.SelectSingleNode("/settings/setting[@name='Archive']/value").InnerText);
+            Assert.Equal("https://us.caltarex.com/rest", tuc.SelectSingleNode("/settings/setting[@name='RestURL']/value").InnerText);
             Assert.Equal(new[] { "*.dat", "rx*" }, tuc.SelectNodes("/settings/setting[@name='FilesToInclude']/value/ArrayOfString/string").Cast<XmlNode>().Select(n => n.InnerText));
 
             var map = new ExeConfigurationFileMap { ExeConfigFilename = Path.Combine(box.Dir, SharedConfig) };
@@ -271,6 +292,31 @@ namespace CaltaTix.Tests
         }
 
         [Fact]
+        public void WindowDownloadSavesAnEntryWithoutTypeOrAckAsAPlainFile()
+        {
+            box.StartServer();
+            using (var zip = new ZipOutputStream(File.Create(Path.Combine(box.Server.Root, "outbox", "bundle.zip"))))
+            {
+                zip.PutNextEntry(new ZipEntry("z.txt"));
+            }
+            box.Make("server", "outbox", "plain.dat");
+            // The listing, served as a file: its second entry has neither type nor ack.
+            File.WriteAllText(Path.Combine(box.Server.Root, "outbox", "list.json"), "{\"downloads\":[{\"download\":\"/files/bundle.zip?auth=tok123\",\"ack\":\"/ack/bundle.zip?auth=tok123\",\"type\":\"zip\"},"
+                + "{\"download\":\"/files/plain.dat?auth=tok123\"}]}");
+            string down = Path.Combine(box.Dir, "down");
+            Directory.CreateDirectory(down);
+            box.WriteTuc(new string[0], box.ServerSettings("AckUrl", box.Server.Url + "/files/list.json?auth=", "Folder", box.Dir, "DownloadFolder", down, "Unzip", "True"));
+
+            // As DownloadWorkerThread_DoWork does after "No".
+            Properties.Settings.Default.Ack = false;
+            Sync.DownloadFromCaltarex(new WorkerProgressReporter(new BackgroundWorker { WorkerReportsProgress = true }));
+
+            Assert.Null(Sync.SyncResult);
+            Assert.Equal(new[] { "plain.dat", "z.txt" }, box.Names("down"));
+            Assert.Equal("content of plain.dat", File.ReadAllText(Path.Combine(down, "plain.dat")));
+        }
+
+        [Fact]
         public void UploadLogsSendsTheLogFile()
         {
             box.StartServer();
@@ -325,17 +371,24 @@ namespace CaltaTix.Tests
         public void OpenLoadsAnotherTucAndSaveAsWritesItToANewOne()
         {
             string other = Path.Combine(box.Dir, "other.tuc"), copy = Path.Combine(box.Dir, "copy.tuc");
-            box.WriteTuc(new[] { "*.txt" }, "Token", "othertok", "Folder", "/srv/other");
+            box.WriteTuc(new[] { "*.txt" }, "Token", "othertok", "Folder", "/srv/other", "MaskToFolder", "{\".b\":\"/two\"}", "RestURL", "https://au.caltarex.com/rest");
             File.Move(box.Tuc, other);
-            using (var main = OpenWindow("MultipleConfigs", "True"))
+            using (var main = OpenWindow("MultipleConfigs", "True", "MaskToFolder", "{\".a\":\"/one\"}"))
             {
                 ClickAndAnswerFileDialog(main, "BrowseFile", "OpenConfigFile", other);
                 // Mono's bindings don't show reloaded settings in the text boxes; the settings hold them.
                 Assert.Equal("othertok", Properties.Settings.Default.Token);
                 Assert.Equal(new[] { "*.txt" }, Patterns(main));
+                Assert.Equal(new[] { ".b->/two" }, Find<ListBox>(main, "MaskToFolder").Items.Cast<string>());
+                Click(main, "Save");
 
                 ClickAndAnswerFileDialog(main, "SaveAs", "SaveConfigFile", copy);
             }
+
+            var saved = new XmlDocument();
+            saved.Load(other);
+            Assert.Equal(new Dictionary<string, string> { { ".b", "/two" } }, JsonConvert.DeserializeObject<Dictionary<string, string>>(saved.SelectSingleNode("/settings/setting[@name='MaskToFolder']/value").InnerText));
+            Assert.Equal("https://au.caltarex.com/rest", saved.SelectSingleNode("/settings/setting[@name='RestURL']/value").InnerText);
 
             var tuc = new XmlDocument();
             tuc.Load(copy);
