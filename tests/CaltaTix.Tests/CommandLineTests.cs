@@ -127,7 +127,7 @@ namespace CaltaTix.Tests
         [InlineData("-p -c TUC", "POST http://us.caltarex.test/rest/mrf?")]
         [InlineData("-a -c TUC", "GET http://us.caltarex.test/download?auth=tok123 ")]
         [InlineData("-a", "GET http://us.caltarex.test/download?auth=tok123 ")]
-        public void RegionPointsTheRunAtItsHost(string args, string request)
+        public async Task RegionPointsTheRunAtItsHost(string args, string request)
         {
             box.Make("data", "a.csv");
             var proxy = new TcpListener(IPAddress.Loopback, 0);
@@ -152,7 +152,7 @@ namespace CaltaTix.Tests
             box.Run(out output, args.Split(' ').Select(a => a == "TUC" ? box.Tuc : a).ToArray());
             proxy.Stop();
 
-            Assert.StartsWith(request, line.Result);
+            Assert.StartsWith(request, await line);
         }
 
         [Fact]
