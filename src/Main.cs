@@ -167,7 +167,7 @@ namespace CaltaTix
 				MultipleDownloadPanel.Enabled = true;
 
 			// Set the version
-			Version.Text = "1.2.14";
+			Version.Text = Program.Version;
 
 			Tip.SetToolTip(Folder, "Folder which contains the files to be synced to Caltarex");
 

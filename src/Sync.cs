@@ -226,7 +226,7 @@ namespace CaltaTix
         private static Uri ConstructUri(string atom, IDictionary<string, string> parameters)
         {
             parameters["auth"] = Properties.Settings.Default.Token;
-            parameters["rest.version"] = string.Format("CaltaTix: {0}", "1.2.14");
+            parameters["rest.version"] = string.Format("CaltaTix: {0}", Program.Version);
             StringBuilder builder = new StringBuilder(Properties.Settings.Default.RestURL);
             builder.Append("/").Append(atom).Append("?");
             foreach (string key in parameters.Keys)
