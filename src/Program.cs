@@ -244,14 +244,13 @@ namespace CaltaTix
         {
             // Only the first FileAppender on the root logger is moved. ActivateOptions makes it
             // switch to the new file.
-            foreach (var a in ((Logger)h.Root).Appenders)
+            foreach (var a in h.Root.Appenders)
             {
                 if (a is FileAppender)
                 {
-                    FileAppender tempAppender = (FileAppender)a;
-                    var path = Path.Combine(folder, "temuploader.log");
-                    tempAppender.File = path;
-                    tempAppender.ActivateOptions();
+                    FileAppender fileAppender = (FileAppender)a;
+                    fileAppender.File = Path.Combine(folder, "temuploader.log");
+                    fileAppender.ActivateOptions();
                     break;
                 }
             }

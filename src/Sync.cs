@@ -117,7 +117,7 @@ namespace CaltaTix
                 // the name exactly. FindFiles keeps a file that matches several patterns once.
                 if (pattern.StartsWith("*") && pattern.EndsWith("*"))
                 {
-                    if (name.Contains(pattern.Replace("*", "").Replace("*", "")))
+                    if (name.Contains(pattern.Replace("*", "")))
                     {
                         fileNames.Add(filename);
                     }
@@ -811,7 +811,7 @@ namespace CaltaTix
             {
                 ConfigureProxy();
                 string logFile = null;
-                foreach (IAppender a in ((Logger)((Hierarchy)LogManager.GetRepository()).Root).Appenders)
+                foreach (IAppender a in ((Hierarchy)LogManager.GetRepository()).Root.Appenders)
                 {
                     if (a is FileAppender)
                     {

@@ -207,9 +207,8 @@ namespace CaltaTix
 						}
 					}
 				}
-				catch (Exception e)
+				catch (Exception)
 				{
-					string m = e.ToString();
 				}
 			}
 
