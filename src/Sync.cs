@@ -381,14 +381,14 @@ namespace CaltaTix
                                 // The download, ack and type values sit three levels under the
                                 // root. They are gathered per entry, and each entry is handled
                                 // completely before the next.
-                                foreach (JToken ajt in json.Children())
+                                foreach (JToken rootProperty in json.Children())
                                 {
-                                    foreach (JToken obj in ajt.Children())
+                                    foreach (JToken entryList in rootProperty.Children())
                                     {
-                                        foreach (JToken firstLevelNode in obj.Children())
+                                        foreach (JToken entry in entryList.Children())
                                         {
                                             string ackLink = null, downloadLink = null, type = null;
-                                            foreach (var property in firstLevelNode.Children())
+                                            foreach (var property in entry.Children())
                                             {
                                                 if (property is JProperty)
                                                 {
